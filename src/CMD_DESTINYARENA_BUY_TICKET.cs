@@ -47,7 +47,7 @@ namespace ETHotfix
             role.DestinyArenaInfo.TicketBuyCount += amount;
 
             ETModel.DData result = ETModel.ResponseUtil.Success;
-            role.FillDestinyArenaChallengeResource(data: result);
+            role.FillDestinyArenaChallengeResource(result: result);
             return result;
         }
     }

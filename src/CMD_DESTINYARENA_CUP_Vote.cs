@@ -14,7 +14,7 @@ namespace ETHotfix
         public override ETModel.ETTask<ETModel.DData> ProcessCommand(ETModel.Role role, ETModel.DData args)
         {
             return DestinyArenaCupMatchSystem.CMD_ZONE_DESTINYARENA_CUP_VOTE(
-                component: ETModel.SingleComponent<ETModel.DestinyArenaCupMatchComponent>.Instance, role: role,
+                self: ETModel.SingleComponent<ETModel.DestinyArenaCupMatchComponent>.Instance, role: role,
                 args: args);
         }
     }
@@ -32,7 +32,7 @@ namespace ETHotfix
         public override ETModel.ETTask<ETModel.DData> ProcessCommand(ETModel.Role role, ETModel.DData args)
         {
             return DestinyArenaCupMatchSystem.CMD_ZONE_DESTINYARENA_CUP_VOTE_LIST(
-                component: ETModel.SingleComponent<ETModel.DestinyArenaCupMatchComponent>.Instance, role: role,
+                self: ETModel.SingleComponent<ETModel.DestinyArenaCupMatchComponent>.Instance, role: role,
                 args: args);
         }
     }
@@ -50,7 +50,7 @@ namespace ETHotfix
         public override ETModel.ETTask<ETModel.DData> ProcessCommand(ETModel.Role role, ETModel.DData args)
         {
             return DestinyArenaCupMatchSystem.CMD_ZONE_DESTINYARENA_CUP_VOTE_MATCH(
-                component: ETModel.SingleComponent<ETModel.DestinyArenaCupMatchComponent>.Instance, role: role,
+                self: ETModel.SingleComponent<ETModel.DestinyArenaCupMatchComponent>.Instance, role: role,
                 args: args);
         }
     }
@@ -68,7 +68,7 @@ namespace ETHotfix
         public override ETModel.ETTask<ETModel.DData> ProcessCommand(ETModel.Role role, ETModel.DData args)
         {
             return DestinyArenaCupMatchSystem.CMD_ZONE_DESTINYARENA_CUP_MY_MATCH(
-                component: ETModel.SingleComponent<ETModel.DestinyArenaCupMatchComponent>.Instance, role: role,
+                self: ETModel.SingleComponent<ETModel.DestinyArenaCupMatchComponent>.Instance, role: role,
                 args: args);
         }
     }
@@ -86,7 +86,7 @@ namespace ETHotfix
         public override ETModel.ETTask<ETModel.DData> ProcessCommand(ETModel.Role role, ETModel.DData args)
         {
             return DestinyArenaCupMatchSystem.CMD_ZONE_DESTINYARENA_CUP_UPDATE_TEAM(
-                component: ETModel.SingleComponent<ETModel.DestinyArenaCupMatchComponent>.Instance, role: role,
+                self: ETModel.SingleComponent<ETModel.DestinyArenaCupMatchComponent>.Instance, role: role,
                 args: args);
         }
     }
@@ -104,7 +104,7 @@ namespace ETHotfix
         public override ETModel.ETTask<ETModel.DData> ProcessCommand(ETModel.Role role, ETModel.DData args)
         {
             return DestinyArenaCupMatchSystem.CMD_ZONE_DESTINYARENA_CUP_LOAD_GROUPS(
-                component: ETModel.SingleComponent<ETModel.DestinyArenaCupMatchComponent>.Instance, role: role,
+                self: ETModel.SingleComponent<ETModel.DestinyArenaCupMatchComponent>.Instance, role: role,
                 args: args);
         }
     }
@@ -122,7 +122,7 @@ namespace ETHotfix
         public override ETModel.ETTask<ETModel.DData> ProcessCommand(ETModel.Role role, ETModel.DData args)
         {
             return DestinyArenaCupMatchSystem.CMD_ZONE_DESTINYARENA_CUP_LOAD_MATCH(
-                component: ETModel.SingleComponent<ETModel.DestinyArenaCupMatchComponent>.Instance, role: role,
+                self: ETModel.SingleComponent<ETModel.DestinyArenaCupMatchComponent>.Instance, role: role,
                 args: args);
         }
     }
@@ -140,7 +140,7 @@ namespace ETHotfix
         public override ETModel.ETTask<ETModel.DData> ProcessCommand(ETModel.Role role, ETModel.DData args)
         {
             return DestinyArenaCupMatchSystem.CMD_ZONE_DESTINYARENA_CUP_RANK(
-                component: ETModel.SingleComponent<ETModel.DestinyArenaCupMatchComponent>.Instance, role: role,
+                self: ETModel.SingleComponent<ETModel.DestinyArenaCupMatchComponent>.Instance, role: role,
                 args: args);
         }
     }

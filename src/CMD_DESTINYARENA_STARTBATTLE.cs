@@ -174,7 +174,7 @@ namespace ETHotfix
                 battleResponse.Set("bonus", role.ExportBonus());
             }
 
-            role.FillDestinyArenaChallengeResource(data: battleResponse);
+            role.FillDestinyArenaChallengeResource(result: battleResponse);
 
             ETModel.DData attackerBattleRecordData = BuildAttackerDestinyArenaBattleRecordData(
                 enemyTeam: enemyTeam, source: battleResponse, enemy: enemy, myRank: myRank, enemyRank: enemyRank,

@@ -30,7 +30,7 @@ namespace ETHotfix
             // config for level 1.
             DiamondAdventureDataConfig config =
                 DiamondAdventureDataConfigCategory.Instance.GetConfig(
-                    nodeLv: nLevel + 1, stage: nNode);
+                    level: nLevel + 1, index: nNode);
             if (config == null)
             {
                 return ETModel.ResponseUtil.CommonError(from: "");
@@ -88,7 +88,7 @@ namespace ETHotfix
 
             DiamondAdventureDataConfig config =
                 DiamondAdventureDataConfigCategory.Instance.GetConfig(
-                    nodeLv: nLevel + 1, stage: nNode);
+                    level: nLevel + 1, index: nNode);
             if (config == null)
             {
                 return ETModel.ResponseUtil.CommonError(from: "");
@@ -147,7 +147,7 @@ namespace ETHotfix
                 return ETModel.ResponseUtil.CommonError(from: "Battle_NotMatch");
 
             DiamondAdventureDataConfig config =
-                DiamondAdventureDataConfigCategory.Instance.GetConfig(nodeLv: dLv, stage: dNode);
+                DiamondAdventureDataConfigCategory.Instance.GetConfig(level: dLv, index: dNode);
             if (config == null)
                 return ETModel.ResponseUtil.CommonError(from: "Data_Error");
             if (player.DiamondAdventure.State == 1)
@@ -195,7 +195,7 @@ namespace ETHotfix
                 return player.CommonError(type: battleType, error: "Battle_NotMatch");
 
             DiamondAdventureDataConfig config =
-                DiamondAdventureDataConfigCategory.Instance.GetConfig(nodeLv: dLv, stage: dNode);
+                DiamondAdventureDataConfigCategory.Instance.GetConfig(level: dLv, index: dNode);
             if (config == null)
                 return player.CommonError(type: battleType, error: "Data_Error");
             if (player.DiamondAdventure.State == 1)

@@ -1,0 +1,224 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+
+namespace ETModel
+{
+    /// <summary>
+    /// An awaitable that is its own awaiter; all of it runs on the logic thread.
+    /// </summary>
+    [AsyncMethodBuilder(typeof(ETAsyncTaskMethodBuilder))]
+    public class ETTask : ICriticalNotifyCompletion
+    {
+        public static ETTask CompletedTask
+        {
+            get
+            {
+                ETTask task = new ETTask();
+                task.SetResult();
+                return task;
+            }
+        }
+
+        private Action m_Continuation;
+        private Exception m_Exception;
+
+        public bool IsCompleted { get; private set; }
+
+        public ETTask GetAwaiter() => this;
+
+        public void GetResult()
+        {
+            if (m_Exception != null)
+            {
+                throw m_Exception;
+            }
+        }
+
+        public void SetResult()
+        {
+            IsCompleted = true;
+            Continue();
+        }
+
+        public void SetException(Exception exception)
+        {
+            m_Exception = exception;
+            IsCompleted = true;
+            Continue();
+        }
+
+        private void Continue()
+        {
+            Action continuation = m_Continuation;
+            m_Continuation = null;
+            continuation?.Invoke();
+        }
+
+        public void OnCompleted(Action continuation)
+        {
+            if (IsCompleted)
+            {
+                continuation();
+                return;
+            }
+            m_Continuation += continuation;
+        }
+
+        public void UnsafeOnCompleted(Action continuation) => OnCompleted(continuation);
+
+        /// <summary>
+        /// Runs the task without awaiting it; an error it ends with is logged.
+        /// </summary>
+        public void Coroutine()
+        {
+            OnCompleted(() =>
+            {
+                if (m_Exception != null)
+                {
+                    Log.Error(m_Exception);
+                }
+            });
+        }
+    }
+
+    [AsyncMethodBuilder(typeof(ETAsyncTaskMethodBuilder<>))]
+    public class ETTask<T> : ICriticalNotifyCompletion
+    {
+        private Action m_Continuation;
+        private Exception m_Exception;
+        private T m_Result;
+
+        public bool IsCompleted { get; private set; }
+
+        public ETTask<T> GetAwaiter() => this;
+
+        public T GetResult()
+        {
+            if (m_Exception != null)
+            {
+                throw m_Exception;
+            }
+            return m_Result;
+        }
+
+        public void SetResult(T result)
+        {
+            m_Result = result;
+            IsCompleted = true;
+            Continue();
+        }
+
+        public void SetException(Exception exception)
+        {
+            m_Exception = exception;
+            IsCompleted = true;
+            Continue();
+        }
+
+        private void Continue()
+        {
+            Action continuation = m_Continuation;
+            m_Continuation = null;
+            continuation?.Invoke();
+        }
+
+        public void OnCompleted(Action continuation)
+        {
+            if (IsCompleted)
+            {
+                continuation();
+                return;
+            }
+            m_Continuation += continuation;
+        }
+
+        public void UnsafeOnCompleted(Action continuation) => OnCompleted(continuation);
+    }
+
+    public struct ETAsyncTaskMethodBuilder
+    {
+        public static ETAsyncTaskMethodBuilder Create() => new ETAsyncTaskMethodBuilder { Task = new ETTask() };
+
+        public ETTask Task { get; private set; }
+
+        public void SetException(Exception exception) => Task.SetException(exception);
+
+        public void SetResult() => Task.SetResult();
+
+        public void AwaitOnCompleted<TAwaiter, TStateMachine>(ref TAwaiter awaiter, ref TStateMachine stateMachine)
+            where TAwaiter : INotifyCompletion where TStateMachine : IAsyncStateMachine
+        {
+            awaiter.OnCompleted(stateMachine.MoveNext);
+        }
+
+        public void AwaitUnsafeOnCompleted<TAwaiter, TStateMachine>(ref TAwaiter awaiter, ref TStateMachine stateMachine)
+            where TAwaiter : ICriticalNotifyCompletion where TStateMachine : IAsyncStateMachine
+        {
+            awaiter.UnsafeOnCompleted(stateMachine.MoveNext);
+        }
+
+        public void Start<TStateMachine>(ref TStateMachine stateMachine) where TStateMachine : IAsyncStateMachine
+        {
+            stateMachine.MoveNext();
+        }
+
+        public void SetStateMachine(IAsyncStateMachine stateMachine)
+        {
+        }
+    }
+
+    public struct ETAsyncTaskMethodBuilder<T>
+    {
+        public static ETAsyncTaskMethodBuilder<T> Create() => new ETAsyncTaskMethodBuilder<T> { Task = new ETTask<T>() };
+
+        public ETTask<T> Task { get; private set; }
+
+        public void SetException(Exception exception) => Task.SetException(exception);
+
+        public void SetResult(T result) => Task.SetResult(result);
+
+        public void AwaitOnCompleted<TAwaiter, TStateMachine>(ref TAwaiter awaiter, ref TStateMachine stateMachine)
+            where TAwaiter : INotifyCompletion where TStateMachine : IAsyncStateMachine
+        {
+            awaiter.OnCompleted(stateMachine.MoveNext);
+        }
+
+        public void AwaitUnsafeOnCompleted<TAwaiter, TStateMachine>(ref TAwaiter awaiter, ref TStateMachine stateMachine)
+            where TAwaiter : ICriticalNotifyCompletion where TStateMachine : IAsyncStateMachine
+        {
+            awaiter.UnsafeOnCompleted(stateMachine.MoveNext);
+        }
+
+        public void Start<TStateMachine>(ref TStateMachine stateMachine) where TStateMachine : IAsyncStateMachine
+        {
+            stateMachine.MoveNext();
+        }
+
+        public void SetStateMachine(IAsyncStateMachine stateMachine)
+        {
+        }
+    }
+
+    /// <summary>
+    /// Collects tasks and awaits them all.
+    /// </summary>
+    public class MultiTask : IDisposable
+    {
+        private readonly List<ETTask> m_Tasks = new List<ETTask>();
+
+        public static MultiTask Create() => new MultiTask();
+
+        public void Add(ETTask task) => m_Tasks.Add(task);
+
+        public async ETTask Run()
+        {
+            foreach (ETTask task in m_Tasks)
+            {
+                await task;
+            }
+        }
+
+        public void Dispose() => m_Tasks.Clear();
+    }
+}
