@@ -243,7 +243,7 @@ namespace ETHotfix
                 var team = member1.Team?.QueryData("p1") ?? member1.Team;
                 data.Set("team1", team);
                 data.Set("role1", await ResolveSimple(member1.Guid));
-                data.Set("power1", team?.QueryData("team")?.QueryLong("Power") ?? 0);
+                data.Set("power1", GetTeamPower(team));
             }
 
             if (member2 != null)
@@ -251,7 +251,7 @@ namespace ETHotfix
                 var team = member2.Team?.QueryData("p1") ?? member2.Team;
                 data.Set("team2", team);
                 data.Set("role2", await ResolveSimple(member2.Guid));
-                data.Set("power2", team?.QueryData("team")?.QueryLong("Power") ?? 0);
+                data.Set("power2", GetTeamPower(team));
             }
 
             data.Set("win", winner);
@@ -861,7 +861,7 @@ namespace ETHotfix
             }
 
             var end = begin + num;
-            var index = begin + num;
+            var index = GetResultIndex(begin);
             var members = self.Data.Members;
             for (var i = begin; i < end; i += 2)
             {
@@ -1411,6 +1411,16 @@ namespace ETHotfix
             return (lhs, lhs + 1);
         }
 
+        /// <summary>
+        /// The result slot of the pair that starts at begin, the slot whose entrants s_PlayerIndex
+        /// lists from begin: the semifinal pairs (8, 9) and (10, 11) settle into 12 and 13, where
+        /// DoFinalMatch writes their winners.
+        /// </summary>
+        private static int GetResultIndex(int begin)
+        {
+            return s_PlayerIndex.First(kv => kv.Value == begin).Key;
+        }
+
         private static async ETTask<DData> ResolveSimple(string guid)
         {
             if (string.IsNullOrEmpty(guid))
@@ -1489,7 +1499,7 @@ namespace ETHotfix
                 }
 
                 var end = begin + num;
-                var index = begin + num;
+                var index = GetResultIndex(begin);
                 for (int i = begin; i < end; i += 2)
                 {
                     var winner = array[index++];
@@ -1537,7 +1547,7 @@ namespace ETHotfix
             }
 
             var end = begin + num;
-            var index = begin + num;
+            var index = GetResultIndex(begin);
             for (int i = begin; i < end; i += 2)
             {
                 var node1No = array[i];

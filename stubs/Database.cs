@@ -41,7 +41,7 @@ namespace ETModel
 
             if (s_Roles.TryGetValue(guid, out Role role) || !s_Documents.TryGetValue(guid, out string text))
             {
-                return null;
+                return role;
             }
 
             role = JsonConvert.DeserializeObject<Role>(text);

@@ -140,6 +140,8 @@ namespace ETHotfix
             {
                 DData args = parts.Length > 2 ? DData.FromJson(parts[2]) : new DData();
                 Role role = Enter(parts[0]);
+                // ExportBonus gives what this request grants, not what earlier ones left.
+                role.ExportBonus();
                 response = ushort.TryParse(parts[1], out ushort msgId) && m_Commands.TryGetValue(msgId, out RoleCommand command)
                     ? command.ProcessCommand(role, args).GetResult()
                     : ResponseUtil.CommonError("Unknown_Command");
