@@ -61,7 +61,7 @@ namespace ETHotfix
                     if (member is not null)
                     {
                         var role = await ResolveFigure(member.Guid);
-                        var name = role?.QueryString("n");
+                        var name = role?.QueryString("name");
                         if (!string.IsNullOrEmpty(name))
                         {
                             names.Add(name);
