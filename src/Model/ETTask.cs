@@ -5,54 +5,35 @@ using System.Runtime.CompilerServices;
 namespace ETModel
 {
     /// <summary>
-    /// An awaitable that is its own awaiter; all of it runs on the logic thread.
+    /// What ETTask and ETTask&lt;T&gt; share: completion, an error, and the continuation to run.
     /// </summary>
-    [AsyncMethodBuilder(typeof(ETAsyncTaskMethodBuilder))]
-    public class ETTask : ICriticalNotifyCompletion
+    public abstract class ETTaskCompletion : ICriticalNotifyCompletion
     {
-        public static ETTask CompletedTask
-        {
-            get
-            {
-                ETTask task = new ETTask();
-                task.SetResult();
-                return task;
-            }
-        }
-
         private Action m_Continuation;
-        private Exception m_Exception;
+        protected Exception m_Exception;
 
         public bool IsCompleted { get; private set; }
 
-        public ETTask GetAwaiter() => this;
+        public void SetException(Exception exception)
+        {
+            m_Exception = exception;
+            Complete();
+        }
 
-        public void GetResult()
+        protected void Complete()
+        {
+            IsCompleted = true;
+            Action continuation = m_Continuation;
+            m_Continuation = null;
+            continuation?.Invoke();
+        }
+
+        protected void ThrowIfFailed()
         {
             if (m_Exception != null)
             {
                 throw m_Exception;
             }
-        }
-
-        public void SetResult()
-        {
-            IsCompleted = true;
-            Continue();
-        }
-
-        public void SetException(Exception exception)
-        {
-            m_Exception = exception;
-            IsCompleted = true;
-            Continue();
-        }
-
-        private void Continue()
-        {
-            Action continuation = m_Continuation;
-            m_Continuation = null;
-            continuation?.Invoke();
         }
 
         public void OnCompleted(Action continuation)
@@ -66,6 +47,29 @@ namespace ETModel
         }
 
         public void UnsafeOnCompleted(Action continuation) => OnCompleted(continuation);
+    }
+
+    /// <summary>
+    /// An awaitable that is its own awaiter; all of it runs on the logic thread.
+    /// </summary>
+    [AsyncMethodBuilder(typeof(ETAsyncTaskMethodBuilder))]
+    public class ETTask : ETTaskCompletion
+    {
+        public static ETTask CompletedTask
+        {
+            get
+            {
+                ETTask task = new ETTask();
+                task.SetResult();
+                return task;
+            }
+        }
+
+        public ETTask GetAwaiter() => this;
+
+        public void GetResult() => ThrowIfFailed();
+
+        public void SetResult() => Complete();
 
         /// <summary>
         /// Runs the task without awaiting it; an error it ends with is logged.
@@ -83,57 +87,23 @@ namespace ETModel
     }
 
     [AsyncMethodBuilder(typeof(ETAsyncTaskMethodBuilder<>))]
-    public class ETTask<T> : ICriticalNotifyCompletion
+    public class ETTask<T> : ETTaskCompletion
     {
-        private Action m_Continuation;
-        private Exception m_Exception;
         private T m_Result;
-
-        public bool IsCompleted { get; private set; }
 
         public ETTask<T> GetAwaiter() => this;
 
         public T GetResult()
         {
-            if (m_Exception != null)
-            {
-                throw m_Exception;
-            }
+            ThrowIfFailed();
             return m_Result;
         }
 
         public void SetResult(T result)
         {
             m_Result = result;
-            IsCompleted = true;
-            Continue();
+            Complete();
         }
-
-        public void SetException(Exception exception)
-        {
-            m_Exception = exception;
-            IsCompleted = true;
-            Continue();
-        }
-
-        private void Continue()
-        {
-            Action continuation = m_Continuation;
-            m_Continuation = null;
-            continuation?.Invoke();
-        }
-
-        public void OnCompleted(Action continuation)
-        {
-            if (IsCompleted)
-            {
-                continuation();
-                return;
-            }
-            m_Continuation += continuation;
-        }
-
-        public void UnsafeOnCompleted(Action continuation) => OnCompleted(continuation);
     }
 
     public struct ETAsyncTaskMethodBuilder
