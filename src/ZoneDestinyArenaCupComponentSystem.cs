@@ -585,7 +585,7 @@ namespace ETHotfix
             {
                 // Each group array has 15 slots: 0..7 hold the eight first-round entrants, 8..11
                 // the round-one winners, 12..13 the round-two winners, and 14 the group winner.
-                // Each result slot index starts at begin + num and goes up by one per pair.
+                // A pair's result slot is the one s_PlayerIndex lists for its first entrant slot.
                 var array = new int[15];
                 profile.SetFinalGroup(group, array);
             }
