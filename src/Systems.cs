@@ -107,11 +107,6 @@ namespace ETHotfix
 
             DiamondAdventureDataConfig config = DiamondAdventureDataConfigCategory.Instance.GetConfig(
                 level: request.QueryInt("dLv"), index: request.QueryInt("dNode"));
-            if (config == null)
-            {
-                return ResponseUtil.CommonError("Data_Error");
-            }
-
             DData result = BattleServer.Fight(new DData("seed", battle.QueryLong("seed"),
                 "team", player.GetTeamDb((TeamType)battle.QueryInt("s2c")),
                 "eteam", new DData("Power", config.ShowPower)));
@@ -128,11 +123,6 @@ namespace ETHotfix
             if (log == null)
             {
                 return ResponseUtil.CommonError("Battle_NotMatch");
-            }
-
-            if (!ErrType.IsSuccess(log))
-            {
-                return log;
             }
 
             player.Battles[(int)type].SetData("db", log);

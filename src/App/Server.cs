@@ -47,8 +47,10 @@ namespace ETHotfix
 
             arena.Init().GetResult();
             cup.Init().GetResult();
-            arena.Ready();
+            // A cup that the database holds is restored before the arena's catch-up, which then
+            // meets TryCreateByDestinyArena's guard instead of beginning the cup a second time.
             cup.Ready();
+            arena.Ready();
             Api.Zone.Flush();
 
             match.SyncRemote();

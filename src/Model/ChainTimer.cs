@@ -5,7 +5,6 @@ namespace ETModel
 {
     public enum TimeUnitType
     {
-        Day,
         Week,
     }
 

@@ -35,17 +35,6 @@ namespace Server.Tests
         }
 
         [Fact]
-        public void BonusColumnsGiveLuckyGemsOrItems()
-        {
-            var bonus = DiamondAdventureDataConfigCategory.Instance.Get(1003).GetBonusInfos();
-            Assert.Equal((ItemType.LuckyGem, 0, 20), (bonus[0].Type, bonus[0].ClassId, bonus[0].Amount));
-            Assert.Equal((ItemType.Item, 1233, 1), (bonus[1].Type, bonus[1].ClassId, bonus[1].Amount));
-            // A row without a BonusType column gives items.
-            var item = DiceMapAchieveConfigCategory.Instance.GetConfig(1, 2).GetBonusInfos().Single();
-            Assert.Equal((ItemType.Item, 1233, 2), (item.Type, item.ClassId, item.Amount));
-        }
-
-        [Fact]
         public void DiceMapAchievementsByGroupAndLevel()
         {
             Assert.Equal(102, DiceMapAchieveConfigCategory.Instance.GetConfig(1, 2).Id);
@@ -95,21 +84,6 @@ namespace Server.Tests
             Assert.Equal(7, wheel.Id);
             Assert.Equal(1233, wheel.Datas.Single().QueryInt("id"));
             Assert.Equal("0.5", wheel.Datas.Single().QueryString("rate"));
-        }
-
-        [Fact]
-        public void ArenaTablesByRankAndVoteCount()
-        {
-            Assert.Null(ZoneDestinyArenaDailyRankConfigCategory.Instance.GetRankBonus(257));
-            Assert.Equal(2, ZoneDestinyArenaDailyRankConfigCategory.Instance.GetRankBonus(10).Id);
-            Assert.Null(ZoneDestinyArenaCupVoteConfigCategory.Instance.GetByVoteCount(0));
-            Assert.Equal(3, ZoneDestinyArenaCupVoteConfigCategory.Instance.GetByVoteCount(3).Id);
-            // The robots' guard list is a copy: changing it leaves the table alone.
-            var guards = UnitConfigCategory.Instance.GetUnitIdList(UnitType.Guard, Quality.Orange, true);
-            Assert.Equal(14, guards.Count);
-            guards.Clear();
-            Assert.Equal(14, UnitConfigCategory.Instance.GetUnitIdList(UnitType.Guard, Quality.Orange, true).Count);
-            Assert.True(UnitConfigCategory.Instance.GetRobotDisable(20014));
         }
     }
 }

@@ -180,5 +180,22 @@ namespace Server.Tests
                 Assert.Single(Harness.Role(Cup.Members.GetMember(no).Guid).Mails, m => m.QueryString("title").StartsWith("Mail_Rank1021"));
             }
         }
+
+        [Fact]
+        public void TheOperatorPrintsTheFinishedBracketAndResetsTheCup()
+        {
+            Harness h = StartCup();
+            h.At("20261216213100");
+            ZoneDestinyArenaCupMember champion = Cup.Members.GetMember(Cup.Profile.GetFinalGroup(8)[14]);
+            h.Server.Handle("gm cup-print");
+            // The bracket ends with the final.
+            Assert.EndsWith($"->[{champion.No}]{champion.Guid})", h.Log.ToString().TrimEnd());
+            Assert.NotEqual(0, h.Send("alice", 9456, $"{{\"version\":{Version}}}").Count);
+
+            h.Server.Handle("gm cup-reset");
+            Assert.Equal((0L, 0), (Cup.Profile.Version, Cup.Members.Count));
+            Assert.Equal(0L, SingleComponent<DestinyArenaCupMatchComponent>.Instance.Version);
+            Assert.Equal(0, h.Send("alice", 9456, $"{{\"version\":{Version}}}").Count);
+        }
     }
 }

@@ -23,7 +23,9 @@ namespace Server.Tests
         [Fact]
         public void TheGameSideLearnsTheRunningCupAtTheStart()
         {
-            Harness.Start("20261216100000");
+            Harness h = Harness.Start("20261216100000");
+            // The arena's catch-up creates the cup, which begins once.
+            Assert.Equal(2, h.Log.ToString().Split("ZoneDestinyArenaCup(20261216000000)] 开始新赛季").Length);
             DestinyArenaCupMatchComponent match = SingleComponent<DestinyArenaCupMatchComponent>.Instance;
             Assert.Equal(GameClock.Parse("20261216000000"), match.Version);
             Assert.Equal(match.Version, match.Timer.StartTime);

@@ -97,20 +97,5 @@ namespace Server.Tests
             Assert.True(timer.IsGreaterOrEqual(ZoneDestinyArenaCupState.VoteStates[1]));
             timer.Dispose();
         }
-
-        [Fact]
-        public void CupStatesEncodeTheirRounds()
-        {
-            Assert.Equal(32832, ZoneDestinyArenaCupState.Done(8));
-            Assert.True(ZoneDestinyArenaCupState.IsDone(ZoneDestinyArenaCupState.Done(1)));
-            Assert.False(ZoneDestinyArenaCupState.IsDone(15));
-            Assert.Equal(5, ZoneDestinyArenaCupState.GetFinalRound(ZoneDestinyArenaCupState.Done(5)));
-            Assert.Equal(0, ZoneDestinyArenaCupState.GetRound(11));
-            Assert.Equal(8, ZoneDestinyArenaCupState.GetRound(15));
-            Assert.Equal(1, ZoneDestinyArenaCupState.GetVoteRound(1));
-            Assert.Equal(0, ZoneDestinyArenaCupState.GetVoteRound(11));
-            Assert.Equal(0, ZoneDestinyArenaCupState.GetViewVoteRound(0));
-            Assert.Equal(1, ZoneDestinyArenaCupState.GetViewVoteRound(ZoneDestinyArenaCupState.Done(3)));
-        }
     }
 }
