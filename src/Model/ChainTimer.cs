@@ -72,9 +72,12 @@ namespace ETModel
             return this;
         }
 
+        /// <summary>
+        /// An interval of whole weeks, the only unit.
+        /// </summary>
         public ChainTimer SetInterval(int value, TimeUnitType unit)
         {
-            m_Interval = value * (unit == TimeUnitType.Week ? 7 : 1) * 86400L;
+            m_Interval = value * 7 * 86400L;
             return this;
         }
 
