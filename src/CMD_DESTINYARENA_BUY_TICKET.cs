@@ -28,7 +28,7 @@ namespace ETHotfix
 
             // Lifetime purchases are capped at 50 in total. For example, with 45 already bought,
             // an amount of 6 is rejected.
-            if (role.DestinyArenaInfo.TicketBuyCount + amount > maxBuy)
+            if (amount > maxBuy - role.DestinyArenaInfo.TicketBuyCount)
             {
                 return ETModel.ResponseUtil.CommonError(from: "Activity_NoBuyTimes");
             }

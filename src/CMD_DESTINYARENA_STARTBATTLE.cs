@@ -194,13 +194,14 @@ namespace ETHotfix
                 ETModel.DData defenderBattleRecordData = BuildDefenderDestinyArenaBattleRecordData(
                     role: role, source: battleResponse, myRank: myRank, enemyRank: enemyRank,
                     isWin: isWin, winCount: winCount, isSuppress: isSuppress);
+                // The defender's own power is the one the attacker's record shows for its opponent.
                 string defenderBattleRecord = BattleRecordSystem.RecordZoneDestinyArena(
                     component: ETModel.SingleComponent<ETModel.BattleRecordComponent>.Instance,
                     guid: enemy, data: defenderBattleRecordData,
-                    power: defenderBattleRecordData.QueryLong(from: "power"));
+                    power: attackerBattleRecordData.QueryLong(from: "power"));
                 SendDestinyArenaBattleRecord(viewerGuid: enemy, data: defenderBattleRecordData,
                     battleRecord: defenderBattleRecord,
-                    power: defenderBattleRecordData.QueryLong(from: "power"));
+                    power: attackerBattleRecordData.QueryLong(from: "power"));
             }
 
             return battleResponse;

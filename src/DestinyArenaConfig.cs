@@ -122,13 +122,13 @@ namespace ETHotfix
         }
 
         /// <summary>
-        /// Day 1 of each season adds no DailyStart here. SeasonBegin marks day 1 of season one, and
-        /// day 15 reaches this method with day &gt; 1.
+        /// Day 1 of each season (days 1 and 15) adds no DailyStart here, because SeasonBegin marks
+        /// it.
         /// </summary>
         private static void AppendDayStartNode(ChainTimer timer, int day)
         {
-            // 第一赛季第一天已由 SeasonBegin 覆盖，避免周五零点出现重复报名节点
-            if (day <= 1)
+            // 每个赛季第一天已由 SeasonBegin 覆盖，避免周五零点出现重复报名节点
+            if (day % 14 == 1)
             {
                 return;
             }

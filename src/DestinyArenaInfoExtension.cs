@@ -52,11 +52,11 @@ namespace ETHotfix
             exclude.AddRange(team.GetUnitIds());
 
             team = RefreshTeam(role, DestinyArenaBattleTeam);
-            team.QuickTeam(TeamType.Castle, GetPoints(role, exclude));
+            team.QuickTeam(TeamType.Battle, GetPoints(role, exclude));
             exclude.AddRange(team.GetUnitIds());
 
             team = RefreshTeam(role, DestinyArenaMechTeam);
-            team.QuickTeam(TeamType.Castle, GetPoints(role, exclude));
+            team.QuickTeam(TeamType.Mech, GetPoints(role, exclude));
         }
 
         private static TeamEns RefreshTeam(Role role, int teamType)
@@ -121,7 +121,7 @@ namespace ETHotfix
 
         private static void QuickSkillGroup(Player player)
         {
-            var castleSkills = player.GetSkillSlots(DefaultTeam);
+            var castleSkills = player.GetSkillSlots(DefaultTeam) ?? new List<int>();
             if (castleSkills != null)
             {
                 // Copies the default team's skills into the arena slots. The count is capped by
@@ -196,7 +196,7 @@ namespace ETHotfix
 
         private static void QuickCollectionGroup(Player player)
         {
-            var castleSkills = player.GetCollectionSkills(DefaultTeam);
+            var castleSkills = player.GetCollectionSkills(DefaultTeam) ?? new List<int>();
             if (castleSkills != null)
             {
                 var num = System.Math.Min(

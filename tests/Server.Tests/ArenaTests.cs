@@ -41,6 +41,8 @@ namespace Server.Tests
             Assert.Equal(1000, Harness.Role("alice").Diamond);
             Assert.Equal("Data_Error", h.Send("alice", 9464, "{\"Amount\":0}").QueryString("error"));
             Assert.Equal("Activity_NoBuyTimes", h.Send("alice", 9464, "{\"Amount\":46}").QueryString("error"));
+            // An amount near the int range must not wrap the cap or the cost.
+            Assert.Equal("Activity_NoBuyTimes", h.Send("alice", 9464, "{\"Amount\":2147483647}").QueryString("error"));
             Harness.Role("alice").Diamond = 19;
             Assert.Equal("NotEnough_Diamond", h.Send("alice", 9464, "{\"Amount\":1}").QueryString("error"));
         }
@@ -97,8 +99,11 @@ namespace Server.Tests
             Assert.Equal("Robot251", Api.Rank.QueryAsync(1020, 251, Version).GetResult().Guid);
             Assert.Single(SingleComponent<BattleRecordComponent>.Instance.Records);
 
-            // Against a player both keep a record, and the ranks swap.
+            // Against a player both keep a record, each with its own power, and the ranks swap.
+            Harness.Role("bobby").MaxPower = 5555;
             Challenge(h, "bobby", "alice", 257, 250);
+            Assert.Equal(24000, SingleComponent<BattleRecordComponent>.Instance.Records.Values
+                .Single(r => r.QueryData("data").QueryBoolean("isDefend")).QueryLong("power"));
             Assert.Equal(250, RankOf("bobby"));
             Assert.Equal(257, RankOf("alice"));
             Assert.Equal(3, SingleComponent<BattleRecordComponent>.Instance.Records.Count);

@@ -37,6 +37,11 @@ namespace Server.Tests
                 (DestinyArenaState.GetDayState(2, 3), T("20261215233000")),
             }, reached);
 
+            // Day 15 begins the second season with SeasonBegin alone.
+            reached.Clear();
+            At("20261228000001");
+            Assert.Equal((4097, T("20261228000000")), reached[reached.Count - 1]);
+
             reached.Clear();
             At("20270111000001");
             Assert.Equal((DestinyArenaState.Finish, T("20270111000000")), reached[reached.Count - 3]);
