@@ -23,7 +23,6 @@ namespace ETHotfix
                 return ETModel.ResponseUtil.CommonError(from: "Data_Error");
             }
 
-            const int perTicket = 20;
             const int maxBuy = 50;
 
             // Lifetime purchases are capped at 50 in total. For example, with 45 already bought,
@@ -34,14 +33,14 @@ namespace ETHotfix
             }
 
             // Each ticket costs 20 diamonds, so buying 5 costs 100.
-            int cost = amount * perTicket;
+            int cost = amount * DestinyArenaConfig.ChallengeTicketPrice;
             if (!role.CheckDiamond(num: cost))
             {
                 return ETModel.ResponseUtil.CommonError(from: "NotEnough_Diamond");
             }
 
             role.UseDiamond(num: cost, eventDesc: "铁域争锋");
-            role.GiveBonus(id: 1233, num: amount,
+            role.GiveBonus(id: DestinyArenaConfig.ChallengeTicketItem, num: amount,
                 eventDesc: "铁域争锋", kind: 1);
 
             role.DestinyArenaInfo.TicketBuyCount += amount;

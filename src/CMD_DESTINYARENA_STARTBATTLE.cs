@@ -369,7 +369,7 @@ namespace ETHotfix
             // one.
             if (opponentIcon <= 0 && isRobot)
             {
-                opponentIcon = 30037;
+                opponentIcon = DestinyArenaConfig.RobotDisplayModel;
             }
 
             int opponentFrame = opponent.QueryInt(from: "frame", defaultValue: opponent.QueryInt(from: "Frame"));

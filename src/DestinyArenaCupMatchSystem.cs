@@ -55,10 +55,10 @@ namespace ETHotfix
 
             switch (timer.State)
             {
-                case 1:
+                case ZoneDestinyArenaCupState.Begin:
                     self.OnStart();
                     break;
-                case 15:
+                case ZoneDestinyArenaCupState.Finish:
                     self.OnFinish();
                     break;
             }
@@ -112,7 +112,7 @@ namespace ETHotfix
             }
 
             // Teams are uploaded only from state 1 up to, but not including, state 11.
-            if (!self.Timer.IsInRangeNoEnd(1, 11))
+            if (!self.Timer.IsInRangeNoEnd(ZoneDestinyArenaCupState.Begin, ZoneDestinyArenaCupState.FinalRace))
             {
                 return;
             }
@@ -270,7 +270,7 @@ namespace ETHotfix
             }
 
             // Results are refreshed only once the timer has reached state 1.
-            if (self.Timer.IsGreaterOrEqual(1))
+            if (self.Timer.IsGreaterOrEqual(ZoneDestinyArenaCupState.Begin))
             {
                 await self.UpdateVoteList();
             }
@@ -369,7 +369,7 @@ namespace ETHotfix
             }
 
             // Personal match data is only requested while the timer is within states 11 to 32832.
-            if (!self.Timer.IsInRange(11, 32832))
+            if (!self.Timer.IsInRange(ZoneDestinyArenaCupState.FinalRace, 32832))
             {
                 return ResponseUtil.Success;
             }
@@ -396,7 +396,7 @@ namespace ETHotfix
                 return ResponseUtil.CommonError("Data_Expired");
             }
 
-            if (!self.Timer.IsInRangeNoEnd(1, 11))
+            if (!self.Timer.IsInRangeNoEnd(ZoneDestinyArenaCupState.Begin, ZoneDestinyArenaCupState.FinalRace))
             {
                 return ResponseUtil.CommonError("Data_Expired");
             }

@@ -54,38 +54,38 @@ namespace ETHotfix
             switch (state)
             {
                 // 开始期间
-                case 1:
+                case DestinyArenaState.Begin:
                     {
                         self.OnBegin(timer);
                         break;
                     }
 
                 // 赛季开始期间：灌机器人
-                case 4097:
+                case DestinyArenaState.SeasonBegin:
                     {
                         await self.OnSeasonBegin(timer);
                         break;
                     }
                 // 赛季结算期间：仅通告
-                case 4:
+                case DestinyArenaState.SeasonBalance:
                     {
                         self.OnSeasonBalance(timer);
                         break;
                     }
                 // 赛季奖励期间：发放赛季奖励
-                case 7:
+                case DestinyArenaState.SeasonReward:
                     {
                         await self.OnSeasonReward(timer);
                         break;
                     }
                 // 结束期间
-                case 5:
+                case DestinyArenaState.Finish:
                     {
                         await self.OnFinish(timer);
                         break;
                     }
                 // 无进度
-                case 0:
+                case DestinyArenaState.Null:
                     break;
                 default:
                     isDayStep = true;
@@ -99,19 +99,19 @@ namespace ETHotfix
                 switch (dayState)
                 {
                     // 每日开始：创建 Cup
-                    case 2:
+                    case DestinyArenaState.DailyStart:
                         {
                             await self.OnDailyStart(timer, day);
                             break;
                         }
                     // 每日结算开始：仅通告
-                    case 3:
+                    case DestinyArenaState.DailyBalance:
                         {
                             self.OnDailyBalance(timer, day);
                             break;
                         }
                     // 每日奖励发放
-                    case 6:
+                    case DestinyArenaState.DailyReward:
                         {
                             await self.OnDailyReward(timer, day);
                             break;
@@ -160,7 +160,7 @@ namespace ETHotfix
         private static async ETTask FillDestinyArenaRobotRanks(this ZoneDestinyArenaComponent self)
         {
             long rankDate = self.GetRankTime();
-            RankRecord[] records = await Api.Rank.QueryRecordsAsync(1020, 1, 256, rankDate);
+            RankRecord[] records = await Api.Rank.QueryRecordsAsync(1020, 1, DestinyArenaConfig.RankCapacity, rankDate);
             HashSet<int> realRanks = new HashSet<int>();
             HashSet<int> robotRanks = new HashSet<int>();
             HashSet<string> deletes = new HashSet<string>();
@@ -192,7 +192,7 @@ namespace ETHotfix
                             continue;
                         }
 
-                        if (!DestinyArenaConfig.TryGetDestinyArenaRobotRank(record.Guid, out rank) || rank > 256)
+                        if (!DestinyArenaConfig.TryGetDestinyArenaRobotRank(record.Guid, out rank) || rank > DestinyArenaConfig.RankCapacity)
                         {
                             deletes.Add(record.Guid);
                         }
@@ -208,7 +208,7 @@ namespace ETHotfix
                 }
             }
 
-            for (int rank = 1; rank <= 256; rank++)
+            for (int rank = 1; rank <= DestinyArenaConfig.RankCapacity; rank++)
             {
                 string robotGuid = BuildDestinyArenaRobotGuid(rank);
                 IRankEntry rankRecord = await Api.Rank.QueryAsync(1020, robotGuid, rankDate);
@@ -234,7 +234,7 @@ namespace ETHotfix
                 }
             }
 
-            for (int rank = 1; rank <= 256; rank++)
+            for (int rank = 1; rank <= DestinyArenaConfig.RankCapacity; rank++)
             {
                 if (!realRanks.Contains(rank) && !robotRanks.Contains(rank))
                 {
@@ -334,7 +334,7 @@ namespace ETHotfix
         {
             string guid = args.QueryString("guid");
             int rank = await self.QueryDestinyArenaRank(guid);
-            int rankCeiling = Math.Min(rank, 257);
+            int rankCeiling = Math.Min(rank, DestinyArenaConfig.UnrankedRank);
 
             DData result = new DData();
             result.SetInt("myRank", rank);
@@ -344,27 +344,27 @@ namespace ETHotfix
             DData listData = new DData();
 
             // 候选池
-            List<int> pool = new List<int>(15);
+            List<int> pool = new List<int>(DestinyArenaConfig.MatchPoolSize);
 
             // 排名在我之前的对手
-            for (int i = rankCeiling - 1; i >= rankCeiling - 15 && i > 0; i--)
+            for (int i = rankCeiling - 1; i >= rankCeiling - DestinyArenaConfig.MatchPoolSize && i > 0; i--)
             {
                 pool.Add(i);
             }
 
             // 不足时补充排名在我之后的对手
-            if (pool.Count < 4)
+            if (pool.Count < DestinyArenaConfig.MatchTargetCount)
             {
-                for (int i = rankCeiling + 1; i <= 256; i++)
+                for (int i = rankCeiling + 1; i <= DestinyArenaConfig.RankCapacity; i++)
                 {
                     pool.Add(i);
-                    if (pool.Count >= 4)
+                    if (pool.Count >= DestinyArenaConfig.MatchTargetCount)
                     {
                         break;
                     }
                 }
             }
-            int selectionCount = Math.Min(pool.Count, 4);
+            int selectionCount = Math.Min(pool.Count, DestinyArenaConfig.MatchTargetCount);
             List<int> selectList = RandomX.I.SelectItems(pool, selectionCount);
             if (selectList == null)
             {
@@ -400,7 +400,7 @@ namespace ETHotfix
 
             // 获取排名数据
             RankMember[] records = await Api.Rank.QueryMembersAsync(1020,
-                1, 256, self.GetRankTime());
+                1, DestinyArenaConfig.RankCapacity, self.GetRankTime());
 
             List<RankMember> recordList = new List<RankMember>(records?.Length ?? 0);
             RankMember mine = null;
@@ -478,7 +478,7 @@ namespace ETHotfix
                 "enemyRank", enemyRank,
                 "enemy", BuildDestinyArenaRobotGuid(enemyRank),
                 "dist", distId,
-                "icon", 30037,
+                "icon", DestinyArenaConfig.RobotDisplayModel,
                 "frame", 0,
                 "title", 0,
                 "seed", BuildDestinyArenaBattleSeed(enemyRank));
@@ -508,12 +508,12 @@ namespace ETHotfix
             }
 
             string funcKey = BuildBattleLockKey(enemyGuid, enemyOldRank);
-            if (self.InBattleDict.TryGetValue(funcKey, out int time) && time + 5 * 60 > DateMgr.Game.Now)
+            if (self.InBattleDict.TryGetValue(funcKey, out int time) && time + DestinyArenaConfig.InBattleTime > DateMgr.Game.Now)
             {
                 return ResponseUtil.CommonError("DestinyArena_Enemy_In_Battle");
             }
 
-            if (self.InBattleDict.TryGetValue(guid, out int time2) && time2 + 5 * 60 > DateMgr.Game.Now)
+            if (self.InBattleDict.TryGetValue(guid, out int time2) && time2 + DestinyArenaConfig.InBattleTime > DateMgr.Game.Now)
             {
                 return ResponseUtil.CommonError("DestinyArena_My_In_Battle");
             }
@@ -632,7 +632,7 @@ namespace ETHotfix
                     removeList.Add(wizardList[wizardIndexs[i]]);
                 }
 
-                team.Add("Icon", 30037);
+                team.Add("Icon", DestinyArenaConfig.RobotDisplayModel);
             }
 
             team.Add("TeamType", teamType);
@@ -666,12 +666,12 @@ namespace ETHotfix
             }
 
             string enemyLockKey = BuildBattleLockKey(enemyGuid, enemyOldRank);
-            if (self.InBattleDict.TryGetValue(enemyLockKey, out int time) && time + 5 * 60 > DateMgr.Game.Now)
+            if (self.InBattleDict.TryGetValue(enemyLockKey, out int time) && time + DestinyArenaConfig.InBattleTime > DateMgr.Game.Now)
             {
                 return ResponseUtil.CommonError("DestinyArena_Enemy_In_Battle");
             }
 
-            if (self.InBattleDict.TryGetValue(guid, out int time2) && time2 + 5 * 60 > DateMgr.Game.Now)
+            if (self.InBattleDict.TryGetValue(guid, out int time2) && time2 + DestinyArenaConfig.InBattleTime > DateMgr.Game.Now)
             {
                 return ResponseUtil.CommonError("DestinyArena_My_In_Battle");
             }
@@ -732,7 +732,7 @@ namespace ETHotfix
                 {
                     await Api.Rank.DeleteAsync(1020, enemyGuid, rankDate);
                     await Api.Rank.TryInsertAsync(1020, guid, enemyOldRank, rankDate);
-                    if (myOldRank <= 256)
+                    if (myOldRank <= DestinyArenaConfig.RankCapacity)
                     {
                         await Api.Rank.TryInsertAsync(1020,
                             BuildDestinyArenaRobotGuid(myOldRank), myOldRank, rankDate);
@@ -787,15 +787,15 @@ namespace ETHotfix
             int state = self.Timer.State;
             switch (state)
             {
-                case 0:
-                case 5:
+                case DestinyArenaState.Null:
+                case DestinyArenaState.Finish:
                     {
                         // 无进度中或赛季结束后不能扫荡
                         return false;
                     }
 
-                case 4:
-                case 7:
+                case DestinyArenaState.SeasonBalance:
+                case DestinyArenaState.SeasonReward:
                     {
                         // 赛季结算及奖励期间不能扫荡
                         return false;
@@ -810,15 +810,15 @@ namespace ETHotfix
             int state = self.Timer.State;
             switch (state)
             {
-                case 0:
-                case 5:
+                case DestinyArenaState.Null:
+                case DestinyArenaState.Finish:
                     {
                         // 无进度中或赛季结束后不能战斗
                         return false;
                     }
 
-                case 4:
-                case 7:
+                case DestinyArenaState.SeasonBalance:
+                case DestinyArenaState.SeasonReward:
                     {
                         // 赛季结算及奖励期间不能战斗
                         return false;
@@ -834,13 +834,13 @@ namespace ETHotfix
 
         static bool CanSuppress(int myRank, int enemyRank)
         {
-            return myRank > 0 && enemyRank > myRank && enemyRank <= 256;
+            return myRank > 0 && enemyRank > myRank && enemyRank <= DestinyArenaConfig.RankCapacity;
         }
 
         static bool CanChallenge(int myRank, int enemyRank)
         {
-            myRank = Math.Min(myRank, 257);
-            return myRank > 0 && enemyRank > 0 && enemyRank < myRank && myRank - enemyRank <= 15;
+            myRank = Math.Min(myRank, DestinyArenaConfig.UnrankedRank);
+            return myRank > 0 && enemyRank > 0 && enemyRank < myRank && myRank - enemyRank <= DestinyArenaConfig.MatchPoolSize;
         }
 
         static string BuildBattleLockKey(string guid, int rank)
@@ -858,7 +858,7 @@ namespace ETHotfix
         static bool TryGetDestinyArenaRecordRank(this ZoneDestinyArenaComponent self, IRankEntry record, out int rank)
         {
             rank = 0;
-            return record != null && record.Score >= 1 && record.Score <= 256 && (rank = (int)record.Score) > 0;
+            return record != null && record.Score >= 1 && record.Score <= DestinyArenaConfig.RankCapacity && (rank = (int)record.Score) > 0;
         }
 
         static bool IsDestinyArenaRankRobotGuid(string guid)
@@ -881,7 +881,7 @@ namespace ETHotfix
         {
             int rank = await Api.Rank.QueryIndexAsync(1020, guid, self.GetRankTime());
 
-            return rank <= 0 ? 257 : rank;
+            return rank <= 0 ? DestinyArenaConfig.UnrankedRank : rank;
         }
 
         static async ETTask<bool> ValidateDestinyArenaEnemyRank(this ZoneDestinyArenaComponent self, string enemyGuid, int enemyOldRank)

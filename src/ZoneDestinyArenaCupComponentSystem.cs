@@ -266,7 +266,7 @@ namespace ETHotfix
         {
             // Teams may change only while the timer is between state 1 and state 11, with 11
             // excluded, so the teams are fixed before the final race.
-            if (self.Timer.IsInRangeNoEnd(1, 11))
+            if (self.Timer.IsInRangeNoEnd(ZoneDestinyArenaCupState.Begin, ZoneDestinyArenaCupState.FinalRace))
             {
                 var guid = args.QueryString("guid");
                 var member = self.Data.Members.GetMember(guid);
@@ -392,7 +392,7 @@ namespace ETHotfix
         public static void Ready(this ZoneDestinyArenaCupComponent self)
         {
             // State 15 is season finish. A finished season does not restart its timer on boot.
-            if (self.Data.Profile.Version > 0 && self.Data.Profile.State != 15)
+            if (self.Data.Profile.Version > 0 && self.Data.Profile.State != ZoneDestinyArenaCupState.Finish)
             {
                 self.CreateTimer(self.Data.Profile.Version);
             }
@@ -417,7 +417,7 @@ namespace ETHotfix
         {
             // A new creation request is ignored while a cup is running. It goes ahead only when
             // there is no timer or the timer has reached state 15.
-            if (self.Timer is not null && self.Timer.State != 15)
+            if (self.Timer is not null && self.Timer.State != ZoneDestinyArenaCupState.Finish)
             {
                 self.Trace("已有进行中的Cup，忽略新的创建请求：" + DateMgr.Game.GetTimeDesc(startTime));
                 return;
@@ -435,13 +435,13 @@ namespace ETHotfix
             var state = self.Timer.State;
             switch (state)
             {
-                case 1:
+                case ZoneDestinyArenaCupState.Begin:
                     await self.OnSeasonBegin(timer);
                     break;
-                case 11:
+                case ZoneDestinyArenaCupState.FinalRace:
                     await self.OnFinalRace(timer);
                     break;
-                case 15:
+                case ZoneDestinyArenaCupState.Finish:
                     await self.OnSeasonFinish(timer);
                     break;
                 default:
@@ -1084,7 +1084,7 @@ namespace ETHotfix
 
         public static async ETTask LoadFromDestinyArena(this ZoneDestinyArenaCupComponent self, long date)
         {
-            var data = await Api.Rank.QueryRecordsAsync(1020, 1, 256, date);
+            var data = await Api.Rank.QueryRecordsAsync(1020, 1, DestinyArenaConfig.RankCapacity, date);
             if (data != null)
             {
                 var members = self.Data.Members;
