@@ -138,16 +138,16 @@ namespace ETHotfix
                 return;
             }
 
-            DestinyArenaCupInfo dri = role.DestinyArenaCupInfo;
+            DestinyArenaCupInfo info = role.DestinyArenaCupInfo;
             long ver = self.Version;
             // Comparing CanJoin too means a role that logged in before places were granted is
             // refreshed once they arrive, even on the same version.
-            if (ver != dri.Version || updated || dri.CanJoin != self.Number > 0)
+            if (ver != info.Version || updated || info.CanJoin != self.Number > 0)
             {
-                dri.Clear();
-                dri.Version = ver;
-                dri.CanJoin = self.Number > 0;
-                dri.CanWorship = self.Number > 0;
+                info.Clear();
+                info.Version = ver;
+                info.CanJoin = self.Number > 0;
+                info.CanWorship = self.Number > 0;
             }
         }
 

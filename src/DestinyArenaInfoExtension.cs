@@ -126,19 +126,19 @@ namespace ETHotfix
             {
                 // Copies the default team's skills into the arena slots. The count is capped by
                 // both the team config and the number of skills the default team actually has.
-                var num = System.Math.Min(
+                var castleCount = System.Math.Min(
                     RoleTeamConfigCategory.Instance.Get(DestinyArenaCastleTeam).CastleSkill,
                     castleSkills.Count);
-                for (var i = 0; i < num; i++)
+                for (var i = 0; i < castleCount; i++)
                     player.SetSlotSkill(i, castleSkills[i], (int)SkillSlotType.ArenaTeam);
             }
 
             // Zero unlocked shape slots, or a config limit of zero, skips shape assignment
             // entirely.
-            var num2 = System.Math.Min(
+            var arenaShapeCount = System.Math.Min(
                 RoleTeamConfigCategory.Instance.Get(DestinyArenaBattleTeam).CastleSkill,
                 player.GetShapeUnlockSlot());
-            if (num2 > 0)
+            if (arenaShapeCount > 0)
             {
                 var shapeSkills = new List<ShapesConfig>();
                 {
@@ -154,7 +154,7 @@ namespace ETHotfix
                 }
                 shapeSkills.SortQ(a => GetShapeSkillScore(a, player), false);
 
-                for (var i = 0; i < num2 && i < shapeSkills.Count; ++i)
+                for (var i = 0; i < arenaShapeCount && i < shapeSkills.Count; ++i)
                 {
                     player.SetSlotSkill(i, shapeSkills[i].Skill, (int)SkillSlotType.ArenaTeamShape);
                     // Assigned skills are appended to castleSkills, so the second pass below skips
@@ -175,10 +175,10 @@ namespace ETHotfix
                 }
                 shapeSkills.SortQ(a => GetShapeSkillScore(a, player), false);
 
-                var num3 = System.Math.Min(
+                var arena3VShapeCount = System.Math.Min(
                     RoleTeamConfigCategory.Instance.Get(DestinyArenaBattleTeam).CastleSkill,
                     player.GetShapeUnlockSlot());
-                for (var i = 0; i < num3 && i < shapeSkills.Count; ++i)
+                for (var i = 0; i < arena3VShapeCount && i < shapeSkills.Count; ++i)
                     player.SetSlotSkill(i, shapeSkills[i].Skill, (int)SkillSlotType.Arena3VTeamShape);
             }
         }
@@ -199,17 +199,17 @@ namespace ETHotfix
             var castleSkills = player.GetCollectionSkills(DefaultTeam) ?? new List<int>();
             if (castleSkills != null)
             {
-                var num = System.Math.Min(
+                var castleCount = System.Math.Min(
                     RoleTeamConfigCategory.Instance.Get(DestinyArenaCastleTeam).CollectSkill,
                     castleSkills.Count);
-                for (var i = 0; i < num; i++)
+                for (var i = 0; i < castleCount; i++)
                     player.SetCollectionSkill(i, castleSkills[i], (int)SkillSlotType.ArenaTeam);
             }
 
-            var num2 = System.Math.Min(
+            var arenaCount = System.Math.Min(
                 RoleTeamConfigCategory.Instance.Get(DestinyArenaBattleTeam).CollectSkill,
                 player.GetCollectUnlockSlot());
-            if (num2 > 0)
+            if (arenaCount > 0)
             {
                 var collectionSkills = new List<int>();
                 var configs = CollectionGroupConfigCategory.Instance.Values;
@@ -222,7 +222,7 @@ namespace ETHotfix
                 }
                 collectionSkills.SortQ(a => GetCollectionSkillScore(a, player), false);
 
-                for (var i = 0; i < num2 && i < collectionSkills.Count; ++i)
+                for (var i = 0; i < arenaCount && i < collectionSkills.Count; ++i)
                 {
                     player.SetCollectionSkill(i, collectionSkills[i], (int)SkillSlotType.ArenaTeamShape);
                     // Appending here keeps the Arena3VTeamShape pass from reusing any collection
@@ -239,10 +239,10 @@ namespace ETHotfix
                 }
                 collectionSkills.SortQ(a => GetCollectionSkillScore(a, player), false);
 
-                num2 = System.Math.Min(
+                arenaCount = System.Math.Min(
                     RoleTeamConfigCategory.Instance.Get(DestinyArenaBattleTeam).CollectSkill,
                     player.GetCollectUnlockSlot());
-                for (var i = 0; i < num2 && i < collectionSkills.Count; ++i)
+                for (var i = 0; i < arenaCount && i < collectionSkills.Count; ++i)
                     player.SetCollectionSkill(i, collectionSkills[i], (int)SkillSlotType.Arena3VTeamShape);
             }
         }

@@ -56,12 +56,13 @@ namespace ETHotfix
         {
             List<DiamondAdventureTaskConfig> list = new List<DiamondAdventureTaskConfig>();
             //遍历每个类型的任务，依次加上目前可以支持的任务
-            foreach (List<DiamondAdventureTaskConfig> list1 in m_Dictionary.Values)
+            foreach (List<DiamondAdventureTaskConfig> typeConfigs in m_Dictionary.Values)
             {
-                // list1 is never empty, because a list is only created when a row is added to it.
-                int value = adventure.GetTaskRewardValue(list1[0].TaskType);
+                // typeConfigs is never empty, because a list is only created when a row is added
+                // to it.
+                int value = adventure.GetTaskRewardValue(typeConfigs[0].TaskType);
                 //已经完成这个目标的序列索引
-                foreach (DiamondAdventureTaskConfig config in list1)
+                foreach (DiamondAdventureTaskConfig config in typeConfigs)
                 {
                     // A hit here breaks out, so the last-level check below cannot add the same row
                     // a second time.
@@ -71,7 +72,7 @@ namespace ETHotfix
                         break;
                     }
                     // This only matches the final row when levels run contiguously from 1.
-                    if(config.Level == list1.Count)
+                    if(config.Level == typeConfigs.Count)
                     {
                         list.Add(config);
                     }

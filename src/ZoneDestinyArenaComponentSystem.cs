@@ -507,8 +507,8 @@ namespace ETHotfix
                 return ResponseUtil.CommonError("NotOpen");
             }
 
-            string funcKey = BuildBattleLockKey(enemyGuid, enemyOldRank);
-            if (self.InBattleDict.TryGetValue(funcKey, out int time) && time + DestinyArenaConfig.InBattleTime > DateMgr.Game.Now)
+            string enemyLockKey = BuildBattleLockKey(enemyGuid, enemyOldRank);
+            if (self.InBattleDict.TryGetValue(enemyLockKey, out int time) && time + DestinyArenaConfig.InBattleTime > DateMgr.Game.Now)
             {
                 return ResponseUtil.CommonError("DestinyArena_Enemy_In_Battle");
             }
@@ -546,11 +546,11 @@ namespace ETHotfix
                 // 玩家数据
                 DData team1 = await Api.Player.GetTeamAsync(enemyGuid, TeamType.DestinyArenaPVP);
                 DData team2 = await Api.Player.GetTeamAsync(enemyGuid, TeamType.DestinyArenaPVP2);
-                DData p3 = await Api.Player.GetTeamAsync(enemyGuid, TeamType.DestinyArenaPVP3);
+                DData team3 = await Api.Player.GetTeamAsync(enemyGuid, TeamType.DestinyArenaPVP3);
 
                 team.Set("p1", team1);
                 team.Set("p2", team2);
-                team.Set("p3", p3);
+                team.Set("p3", team3);
             }
 
             return team;
@@ -615,21 +615,21 @@ namespace ETHotfix
                 }
                 guardList.Clear();
                 //大护法
-                List<int> wizardList = UnitConfigCategory.Instance.GetUnitIdList(UnitType.Charger, Quality.Orange, true);
-                for (int j = wizardList.Count - 1; j >= 0; j--)
+                List<int> chargerList = UnitConfigCategory.Instance.GetUnitIdList(UnitType.Charger, Quality.Orange, true);
+                for (int j = chargerList.Count - 1; j >= 0; j--)
                 {
-                    if (UnitConfigCategory.Instance.GetRobotDisable(wizardList[j]) || removeList.Contains(wizardList[j]))
+                    if (UnitConfigCategory.Instance.GetRobotDisable(chargerList[j]) || removeList.Contains(chargerList[j]))
                     {
-                        wizardList.RemoveAt(j);
+                        chargerList.RemoveAt(j);
                     }
                 }
-                int[] wizardIndexs = random.SelectNFromM(wizardList.Count, 1);
-                for (int i = 0; i < wizardIndexs.Length; i++)
+                int[] chargerIndexs = random.SelectNFromM(chargerList.Count, 1);
+                for (int i = 0; i < chargerIndexs.Length; i++)
                 {
                     int level = pet3Level;
                     int quality = pet3Quality;
-                    slotInfos.Add(new DData("Slot", GlobalConstant.ChargerRoboteSlot[i], "UnitId", wizardList[wizardIndexs[i]], "Level", level, "Quality", quality, "HolyItemLv", 0));
-                    removeList.Add(wizardList[wizardIndexs[i]]);
+                    slotInfos.Add(new DData("Slot", GlobalConstant.ChargerRoboteSlot[i], "UnitId", chargerList[chargerIndexs[i]], "Level", level, "Quality", quality, "HolyItemLv", 0));
+                    removeList.Add(chargerList[chargerIndexs[i]]);
                 }
 
                 team.Add("Icon", DestinyArenaConfig.RobotDisplayModel);

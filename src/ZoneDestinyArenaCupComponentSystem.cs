@@ -1035,10 +1035,10 @@ namespace ETHotfix
                 while (retry-- > 0)
                 {
                     var data = new DData("seed", seed, "team", team1, "eteam", team2);
-                    var request = await BattleHelper.QueryBattle(BattleType.ZoneDestinyArenaCup, data); // 发起战斗
-                    if (request != null && ErrType.IsSuccess(request)) // 返回战斗结果
+                    var response = await BattleHelper.QueryBattle(BattleType.ZoneDestinyArenaCup, data); // 发起战斗
+                    if (response != null && ErrType.IsSuccess(response)) // 返回战斗结果
                     {
-                        var report = request.QueryData("logDb");
+                        var report = response.QueryData("logDb");
                         return report.QueryBoolean("iswin");
                     }
                 }
@@ -1294,13 +1294,13 @@ namespace ETHotfix
             await Api.Rank.DropAsync(1021, rankDate);
             for (var i = 0; i < Math.Min(3, top3.Length); i++) // 送前3名
             {
-                var guid = self.Data.Members.GetMember(top3[i]);
-                if (guid is not null)
+                var member = self.Data.Members.GetMember(top3[i]);
+                if (member is not null)
                 {
                     var rank = i + 1;
                     // The rank score is (count + 1 - rank) << 10. With three places, first gets
                     // 3072, second 2048 and third 1024, so their order is kept in ranking 1021.
-                    await Api.Rank.TryInsertAsync(1021, guid.Guid, (top3.Length + 1L - rank) << 10, rankDate, rankDate + rank);
+                    await Api.Rank.TryInsertAsync(1021, member.Guid, (top3.Length + 1L - rank) << 10, rankDate, rankDate + rank);
                 }
             }
             await Api.Rank.BalanceRankAsync(1021, rankDate, time, 0);
