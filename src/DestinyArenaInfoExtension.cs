@@ -34,7 +34,7 @@ namespace ETHotfix
         public static void QuickTeam(this DestinyArenaInfo self)
         {
             var role = ((IRoleObject)self).Domain;
-            var player = ((IRoleObject)self).Domain.Player;
+            var player = role.Player;
             // Teams are built before skills and collections.
             RefreshTeamGroup(role);
             QuickSkillGroup(player);

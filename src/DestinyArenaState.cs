@@ -27,11 +27,11 @@ namespace ETHotfix
         public const int SeasonReward = 7;      // 赛季大奖励推送（结算后5分钟）
 
         public static int GetDayState(int day, int step) { return (step << 8) | day; }
-        public static int GetDay(int state) { return (int)(state & 255); }
+        public static int GetDay(int state) { return state & 255; }
         /// <summary>
         /// 3840 is 0xF00, the four step bits.
         /// </summary>
-        public static int GetDayStep(int state) { return (int)((state & 3840) >> 8); }
+        public static int GetDayStep(int state) { return (state & 3840) >> 8; }
 
         public static bool IsDailyBalance(int state) { return GetDayStep(state) == DailyBalance; }
         public static bool IsDailyReward(int state) { return GetDayStep(state) == DailyReward; }

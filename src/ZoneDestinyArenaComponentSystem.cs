@@ -322,7 +322,7 @@ namespace ETHotfix
 
         private static void Trace(this ZoneDestinyArenaComponent self, string message)
         {
-            Log.Event($"[{"ZoneDestinyArena"}({self.Timer.StartTimeDesc})] {message}");
+            Log.Event($"[ZoneDestinyArena({self.Timer.StartTimeDesc})] {message}");
         }
         #endregion
 
@@ -608,9 +608,7 @@ namespace ETHotfix
                 int[] guardIndexs = random.SelectNFromM(guardList.Count, 4);
                 for (int i = 0; i < guardIndexs.Length; i++)
                 {
-                    int level = pet2Level;
-                    int quality = pet2Quality;
-                    slotInfos.Add(new DData("Slot", GlobalConstant.GuardRoboteSlot[i], "UnitId", guardList[guardIndexs[i]], "Level", level, "Quality", quality, "HolyItemLv", 0));
+                    slotInfos.Add(new DData("Slot", GlobalConstant.GuardRoboteSlot[i], "UnitId", guardList[guardIndexs[i]], "Level", pet2Level, "Quality", pet2Quality, "HolyItemLv", 0));
                     removeList.Add(guardList[guardIndexs[i]]);
                 }
                 guardList.Clear();
@@ -626,9 +624,7 @@ namespace ETHotfix
                 int[] chargerIndexs = random.SelectNFromM(chargerList.Count, 1);
                 for (int i = 0; i < chargerIndexs.Length; i++)
                 {
-                    int level = pet3Level;
-                    int quality = pet3Quality;
-                    slotInfos.Add(new DData("Slot", GlobalConstant.ChargerRoboteSlot[i], "UnitId", chargerList[chargerIndexs[i]], "Level", level, "Quality", quality, "HolyItemLv", 0));
+                    slotInfos.Add(new DData("Slot", GlobalConstant.ChargerRoboteSlot[i], "UnitId", chargerList[chargerIndexs[i]], "Level", pet3Level, "Quality", pet3Quality, "HolyItemLv", 0));
                     removeList.Add(chargerList[chargerIndexs[i]]);
                 }
 

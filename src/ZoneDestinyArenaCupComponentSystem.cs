@@ -1448,9 +1448,8 @@ namespace ETHotfix
                 return null;
             }
 
-            var uid = guid;
             var figure = await Api.Figure.GetAsync(guid);
-            return BuildFigure(uid, figure);
+            return BuildFigure(guid, figure);
         }
 
         private static DData BuildFigure(string guid, DData figure)
