@@ -36,7 +36,7 @@ namespace ETHotfix
             }
 
             int rank = response.QueryInt(from: "rank");
-            ETHotfix.RankBonusConfig config = ZoneDestinyArenaDailyRankConfigCategory.Instance.GetRankBonus(rank: rank);
+            RankBonusConfig config = ZoneDestinyArenaDailyRankConfigCategory.Instance.GetRankBonus(rank: rank);
             if (config == null)
             {
                 return ETModel.ResponseUtil.CommonError(from: "DestinyArena_SweepNoReward");
