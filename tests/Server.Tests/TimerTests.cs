@@ -40,7 +40,7 @@ namespace Server.Tests
             // Day 15 begins the second season with SeasonBegin alone.
             reached.Clear();
             At("20261228000001");
-            Assert.Equal((4097, T("20261228000000")), reached[reached.Count - 1]);
+            Assert.Equal((DestinyArenaState.SeasonBegin, T("20261228000000")), reached[reached.Count - 1]);
 
             reached.Clear();
             At("20270111000001");
